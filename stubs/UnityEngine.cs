@@ -177,13 +177,20 @@ namespace UnityEngine
 
     public static class Time
     {
+        // Kept in double so that long runs do not lose frames to rounding.
+        private static double clock;
+
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime { get; private set; }
-        public static float unscaledTime { get; private set; }
+
+        public static float unscaledTime
+        {
+            get { return (float)clock; }
+        }
 
         internal static void Advance(float unscaledDelta)
         {
-            unscaledTime += unscaledDelta;
+            clock += unscaledDelta;
             deltaTime = unscaledDelta * timeScale;
         }
     }
