@@ -60,6 +60,18 @@ namespace Tests
             get { return (int)Player.GetType().GetField("hp").GetValue(Player); }
         }
 
+        /// <summary>The plugin's images folder, beside its DLL.</summary>
+        internal static string Assets
+        {
+            get { return Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets"); }
+        }
+
+        /// <summary>The size of the last drawn image's tilt, in degrees.</summary>
+        internal static double Tilt
+        {
+            get { return Math.Abs(Math.Atan2(GUI.lastMatrix.m10, GUI.lastMatrix.m00) * 180 / Math.PI); }
+        }
+
         internal T AddPlayer<T>() where T : Component, new()
         {
             T player = new GameObject("Player").AddComponent<T>();

@@ -127,14 +127,13 @@ namespace Tests
                     aspects.Add(aspect);
                 Assert.Equal(0.52f * Screen.height, GUI.lastRect.height, 3);
                 Assert.InRange(GUI.lastRect.center.x, 0.16f * Screen.width, 0.24f * Screen.width);
-                Assert.InRange(Math.Abs(Math.Atan2(GUI.lastMatrix.m10, GUI.lastMatrix.m00) * 180 / Math.PI), 0, 7.5001);
+                Assert.InRange(Game.Tilt, 0, 7.5001);
                 return false;
             }, 8f);
             // Each image file is told apart by its width to height ratio, read from the PNG header.
-            string assets = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets");
             float[] expected = new[] { "idle", "waiting", "danger", "killing" }.Select(name =>
             {
-                byte[] png = File.ReadAllBytes(Path.Combine(assets, name + ".png"));
+                byte[] png = File.ReadAllBytes(Path.Combine(Game.Assets, name + ".png"));
                 return (float)BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)) / BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20));
             }).ToArray();
             Assert.Equal(expected, aspects, (a, b) => Math.Abs(a - b) < 1e-4f);

@@ -17,7 +17,7 @@ namespace Tests
         [Fact]
         public void EncountersStayOffWhenAnImageIsMissing()
         {
-            string image = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets", "danger.png");
+            string image = Path.Combine(Game.Assets, "danger.png");
             File.Move(image, image + ".away");
             try
             {
@@ -218,7 +218,7 @@ namespace Tests
                 Assert.Equal(0.75f * Screen.height, rect.height, 3);
                 Assert.True(rect.x >= 0f && rect.y >= 0f && rect.x + rect.width <= Screen.width && rect.y + rect.height <= Screen.height);
                 leftmost = Math.Min(leftmost, rect.x);
-                largestTilt = Math.Max(largestTilt, Math.Abs(Math.Atan2(GUI.lastMatrix.m10, GUI.lastMatrix.m00) * 180 / Math.PI));
+                largestTilt = Math.Max(largestTilt, Game.Tilt);
                 return false;
             }, 8f);
             Assert.Equal(0f, leftmost);
