@@ -240,11 +240,11 @@ namespace NullscapeOperator
                                    Mathf.Sin(t * (waiting ? 3.3f : 2.0f) + 0.6f);
             // The centre is kept at least half a width plus 12 px from the left edge. The final
             // rect is then clamped so the image stays fully on screen.
-            float namedLeft = Mathf.Max(width / 2f + 12f, Screen.width * leftCenterFraction) + horizontalSway - width / 2f;
-            float centered = Screen.height * 0.52f - height / 2f - verticalSway;
+            float left = Mathf.Max(width / 2f + 12f, Screen.width * leftCenterFraction) + horizontalSway - width / 2f;
+            float top = Screen.height * 0.52f - height / 2f - verticalSway;
             Rect rect = new Rect(
-                Mathf.Clamp(namedLeft, 0f, Mathf.Max(0f, Screen.width - width)),
-                Mathf.Clamp(centered, 0f, Mathf.Max(0f, Screen.height - height)),
+                Mathf.Clamp(left, 0f, Mathf.Max(0f, Screen.width - width)),
+                Mathf.Clamp(top, 0f, Mathf.Max(0f, Screen.height - height)),
                 width,
                 height);
 
