@@ -66,7 +66,7 @@ namespace NullscapeOperator
             { "e92f893de47503a4f959f7d5bca84261", "Museum" }
         };
 
-        private ConfigEntry<bool> enabled;
+        private ConfigEntry<bool> encountersEnabled;
         private ConfigEntry<bool> runOnSecrets;
         private readonly Texture2D[] textures = new Texture2D[4];
         private OperatorSounds soundEffects;
@@ -92,7 +92,7 @@ namespace NullscapeOperator
 
         private void Awake()
         {
-            enabled = Config.Bind("General", "Enabled", true, "Enable Operator encounters.");
+            encountersEnabled = Config.Bind("General", "Enabled", true, "Enable Operator encounters.");
             runOnSecrets = Config.Bind("General", "IncludeSecretAndPrimeLevels", true,
                                        "Enable on secret/prime levels too.");
             uiHeight = Config.Bind("Visuals", "ScreenHeightFraction", 0.52f,
@@ -204,7 +204,7 @@ namespace NullscapeOperator
             if (SceneManager.GetActiveScene().handle != currentSceneHandle)
                 ResetForScene(SceneManager.GetActiveScene());
 
-            if (!enabled.Value || !texturesReady || !IsGameplayScene())
+            if (!encountersEnabled.Value || !texturesReady || !IsGameplayScene())
             {
                 DisposeEncounter();
                 return;
@@ -252,7 +252,7 @@ namespace NullscapeOperator
 
         private void OnGUI()
         {
-            if (enabled != null && enabled.Value && encounter != null && !encounter.Finished)
+            if (encountersEnabled != null && encountersEnabled.Value && encounter != null && !encounter.Finished)
                 encounter.Draw();
         }
 
