@@ -19,7 +19,7 @@ namespace NullscapeOperator
         internal float Volume { get; set; }
 
         private static readonly string[] Names = { "spawn.wav", "waiting.wav", "vanish.wav", "kill.wav" };
-        private readonly AudioClip[] clips = new AudioClip[4];
+        private readonly AudioClip[] clips = new AudioClip[Names.Length];
         private readonly ManualLogSource log;
 
         internal OperatorSounds(string directory, float volume, ManualLogSource logger)
