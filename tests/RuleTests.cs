@@ -34,35 +34,26 @@ namespace Tests
         [Fact]
         public void BadWavFilesTurnOffOnlyTheirOwnSound()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
-            TextWriter console = Console.Out;
-            StringWriter log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                File.WriteAllBytes(Path.Combine(folder, "spawn.wav"), Wav(1, 16, 8000, 8000));
-                File.WriteAllBytes(Path.Combine(folder, "waiting.wav"), Wav(2, 16, 22050, 400));
-                File.WriteAllBytes(Path.Combine(folder, "vanish.wav"), Wav(1, 8, 22050, 400));
-                File.WriteAllBytes(Path.Combine(folder, "kill.wav"), Wav(1, 16, 7999, 400));
-                OperatorSounds sounds = new OperatorSounds(folder, 1f, new ManualLogSource("test"));
-                Assert.Equal(0.5f, sounds.Clip(OperatorSounds.Spawn).length, 4);
-                Assert.Equal(new AudioClip[] { null, null, null }, new[] { OperatorSounds.Waiting, OperatorSounds.Vanish, OperatorSounds.Kill }.Select(sounds.Clip));
+            // The game's folder is the current directory, removed when the game is disposed.
+            using Game game = new Game(addPlayer: false);
+            string folder = Directory.GetCurrentDirectory();
+            File.WriteAllBytes(Path.Combine(folder, "spawn.wav"), Wav(1, 16, 8000, 8000));
+            File.WriteAllBytes(Path.Combine(folder, "waiting.wav"), Wav(2, 16, 22050, 400));
+            File.WriteAllBytes(Path.Combine(folder, "vanish.wav"), Wav(1, 8, 22050, 400));
+            File.WriteAllBytes(Path.Combine(folder, "kill.wav"), Wav(1, 16, 7999, 400));
+            OperatorSounds sounds = new OperatorSounds(folder, 1f, new ManualLogSource("test"));
+            Assert.Equal(0.5f, sounds.Clip(OperatorSounds.Spawn).length, 4);
+            Assert.Equal(new AudioClip[] { null, null, null }, new[] { OperatorSounds.Waiting, OperatorSounds.Vanish, OperatorSounds.Kill }.Select(sounds.Clip));
 
-                File.Delete(Path.Combine(folder, "spawn.wav"));
-                byte[] truncated = Wav(1, 16, 22050, 400);
-                File.WriteAllBytes(Path.Combine(folder, "waiting.wav"), truncated.Take(truncated.Length - 100).ToArray());
-                File.WriteAllBytes(Path.Combine(folder, "vanish.wav"), Wav(1, 16, 96001, 400));
-                File.WriteAllBytes(Path.Combine(folder, "kill.wav"), Wav(1, 16, 96000, 400));
-                sounds = new OperatorSounds(folder, 1f, new ManualLogSource("test"));
-                Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(index => sounds.Clip(index) == null));
-                Assert.Equal(6, log.ToString().Split("[Warning:test] Operator sound disabled for ").Length - 1);
-                Assert.Contains("waiting.wav: Invalid WAV chunk size", log.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Directory.Delete(folder, true);
-            }
+            File.Delete(Path.Combine(folder, "spawn.wav"));
+            byte[] truncated = Wav(1, 16, 22050, 400);
+            File.WriteAllBytes(Path.Combine(folder, "waiting.wav"), truncated.Take(truncated.Length - 100).ToArray());
+            File.WriteAllBytes(Path.Combine(folder, "vanish.wav"), Wav(1, 16, 96001, 400));
+            File.WriteAllBytes(Path.Combine(folder, "kill.wav"), Wav(1, 16, 96000, 400));
+            sounds = new OperatorSounds(folder, 1f, new ManualLogSource("test"));
+            Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(index => sounds.Clip(index) == null));
+            Assert.Equal(6, game.Count("[Warning:test] Operator sound disabled for "));
+            Assert.Contains("waiting.wav: Invalid WAV chunk size", game.Log);
         }
 
         private static byte[] Wav(int channels, int bits, int rate, int dataBytes)
